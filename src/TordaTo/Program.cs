@@ -1,3 +1,4 @@
+using App.Push;
 using TordaTo.Crypto;
 using TordaTo.Signaling;
 using TordaTo.Storage;
@@ -71,7 +72,7 @@ namespace TordaTo
                 if (dec == null) throw new Exception("AWDM decode failed");
                 if (Encoding.UTF8.GetString(dec.Value.Rest.Item1) != "hello-mobile") throw new Exception("AWDM payload mismatch");
 
-                // Entitlement: generate ECDSA key, sign an OC1 token the exact way verifyTokenOffline expects, verify it.
+                // Entitlement: generate ECDSA key, sign an OC1 token the exact way LicenseClient.VerifyToken expects, verify it.
                 using (var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256))
                 {
                     string pub = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
@@ -79,17 +80,17 @@ namespace TordaTo
                     string payloadJson = JsonSerializer.Serialize(new {
                         v = 1, plan = "BUSINESS", tier = "corp_unit", lk = "BRIREDEX-BIZ-TEST-0001", seats = 25,
                         iat = issuedAt, exp = issuedAt + 86400000L, mtd = issuedAt + 86400000L });
-                    string part = "OC1." + EntitlementVerifier.Base64UrlEncode(Encoding.UTF8.GetBytes(payloadJson));
+                    string part = "OC1." + LicenseClient.EncodeBase64Url(Encoding.UTF8.GetBytes(payloadJson));
                     // P1363 gives a fixed 64-byte r||s signature for P-256 rather than DER, which
                     // is the format the verifier is checked against here.
                     byte[] sig = key.SignData(Encoding.UTF8.GetBytes(part), System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-                    string token = part + "." + EntitlementVerifier.Base64UrlEncode(sig);
+                    string token = part + "." + LicenseClient.EncodeBase64Url(sig);
 
-                    var ent = EntitlementVerifier.VerifyTokenOffline(token, pub) ?? throw new Exception("ECDSA entitlement verify failed");
+                    var ent = LicenseClient.VerifyToken(token, pub) ?? throw new Exception("ECDSA entitlement verify failed");
                     if (ent.Plan != "BUSINESS" || ent.Seats != 25) throw new Exception("Entitlement payload mismatch");
                     // A token signed by this throwaway key must be rejected when no public key is
                     // passed.
-                    if (EntitlementVerifier.VerifyTokenOffline(token, null) != null) throw new Exception("Wrong-key entitlement unexpectedly accepted");
+                    if (LicenseClient.VerifyToken(token, null) != null) throw new Exception("Wrong-key entitlement unexpectedly accepted");
                     sb.AppendLine("entitlement_ecdsa_ok=true");
                 }
 
