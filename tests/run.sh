@@ -15,7 +15,7 @@ set_hosts() {
 }
 
 cleanup() {
-    for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done
+    for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; wait "$pid" 2>/dev/null || true; done
     set_hosts ""
     rm -rf "$work"
 }
