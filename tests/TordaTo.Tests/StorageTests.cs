@@ -101,6 +101,49 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
+    public void VaultChunks_ArrivingTogether_WriteTheFileOnce()
+    {
+        for (int n = 0; n < 500; n++)
+        {
+            string id = "together-" + n;
+            int completions = 0, ready = 0;
+            var threads = Enumerable.Range(0, 2).Select(i => new Thread(() =>
+            {
+                Interlocked.Increment(ref ready);
+                while (Volatile.Read(ref ready) < 2) { }
+                if (_store.WriteVaultChunk(id, i, 2, Sample(100 + i), "notes.pdf", "application/pdf").completedUrl != null)
+                    Interlocked.Increment(ref completions);
+            })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            Assert.Equal(1, completions);
+            Assert.Equal(Sample(100).Concat(Sample(101)), File.ReadAllBytes(Path.Combine(_store.VaultFilesDir, id + ".pdf")));
+        }
+    }
+
+    [Fact, System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    public void OpenFileExternally_HandsOnlyKnownTypesToTheShell()
+    {
+        // The shell's opener here is a script that does nothing, first on PATH.
+        string bin = Directory.CreateDirectory(Path.Combine(_home, "bin")).FullName;
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        string? path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var photo = _store.SaveCommsBytes(Sample(10), "photo.png", "image/png");
+            Assert.True(_store.OpenFileExternally(photo.fileId, isVault: false));
+            _store.WriteVaultChunk("setup", 0, 1, Sample(10), "setup.exe", "application/octet-stream");
+            Assert.False(_store.OpenFileExternally("setup", isVault: true));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    [Fact]
     public void ExportToDownloads_Twice_GivesTheSecondCopyANewName()
     {
         var saved = _store.SaveCommsBytes(Sample(100), "photo.png", "image/png");

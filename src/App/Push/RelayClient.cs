@@ -24,7 +24,7 @@ namespace App.Push
         private const int IdleTimeoutSeconds = 30;
 
         private readonly string _myDeviceId;
-        private readonly List<Endpoint> _endpoints;
+        private List<Endpoint> _endpoints;
         private CancellationTokenSource? _cts;
         private byte[]? _backhaulKey;
         private string _room = TextCodec.DefaultRoom;
@@ -88,6 +88,9 @@ namespace App.Push
         public void Connect(string pin, string room)
         {
             Disconnect();
+            // Fresh endpoints, so receive loops of the earlier session that are still unwinding
+            // close only their own streams.
+            _endpoints = Targets.Select(t => new Endpoint(t.Host, t.Port)).ToList();
             _room = TextCodec.DeriveBackhaulRoom(pin, room);
             _backhaulKey = TextCodec.DeriveBackhaulKeyFromPin(pin, room);
             _recently.Clear();

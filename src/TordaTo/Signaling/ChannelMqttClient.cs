@@ -34,7 +34,7 @@ namespace TordaTo.Signaling
         public event Action<SignalMessage>? OnSignalReceived;
         public event Action<string, string?>? OnStateChanged;
 
-        private readonly List<BrokerConn> _conns;
+        private List<BrokerConn> _conns;
         private CancellationTokenSource? _cts;
 
         private readonly ConcurrentDictionary<string, long> _seenKeys = new();
@@ -54,6 +54,9 @@ namespace TordaTo.Signaling
             // Loops from any earlier channel are stopped first, so a DISCONNECTED event is raised
             // before CONNECTING.
             Disconnect();
+            // Each Connect gets its own connection records, so loops of an earlier channel that are
+            // still ending close only their own streams, never the new ones.
+            _conns = Brokers.Select(b => new BrokerConn(b.Host, b.Port)).ToList();
 
             _currentTopic = ChannelCrypto.DeriveTopic(channel, passphrase);
             _currentKey = ChannelCrypto.DeriveKey(channel, passphrase);

@@ -140,7 +140,7 @@ namespace TordaTo.Signaling
         }
 
         readonly string _localPeerId;
-        readonly List<BrokerSession> _sessions;
+        List<BrokerSession> _sessions;
 
         CancellationTokenSource? _cts;
         List<string> _subscribedNames = new List<string>();
@@ -169,6 +169,9 @@ namespace TordaTo.Signaling
             if (_cts != null && cleaned.SequenceEqual(_subscribedNames)) return;
 
             StopListening();
+            // Fresh sessions, so loops of the earlier listen that are still ending close only their
+            // own connections.
+            _sessions = PrimaryBrokers.Select(b => new BrokerSession(b.Host, b.Port)).ToList();
             _subscribedNames = cleaned;
             var cts = new CancellationTokenSource();
             _cts = cts;

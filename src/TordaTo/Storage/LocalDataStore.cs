@@ -475,9 +475,10 @@ public sealed class LocalDataStore
         dict[chunkIndex] = payload;
         var prog = (double)dict.Count / Math.Max(1, totalChunks);
 
-        if (dict.Count >= totalChunks)
+        // Only the call that takes the assembly out of the map writes the file, so chunks that
+        // complete it together on several threads do not write it twice.
+        if (dict.Count >= totalChunks && _incomingVault.TryRemove(safeId, out _))
         {
-            _incomingVault.TryRemove(safeId, out _);
             var ext = SanitizeExt(fileName, mimeType);
             var filename = safeId + ext;
             var finalPath = Path.Combine(VaultFilesDir, filename);
@@ -540,6 +541,9 @@ public sealed class LocalDataStore
             ? (_vaultFilePaths.TryGetValue(SanitizeId(fileId), out var vp) ? vp : Directory.GetFiles(VaultFilesDir, SanitizeId(fileId) + ".*").FirstOrDefault())
             : GetCommsFilePath(fileId);
         if (path == null || !File.Exists(path)) return false;
+        // Received files keep the sender's extension, so only types the store knows are handed
+        // to the shell: a program or script from a peer is never run.
+        if (GuessMimeType(path) == "application/octet-stream") return false;
         try
         {
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
