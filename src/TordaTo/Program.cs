@@ -67,10 +67,10 @@ namespace TordaTo
                 sb.AppendLine($"aes_str={rt}");
                 if (rt != str) throw new Exception("AES string mismatch");
 
-                byte[] awdm = LocalDataStore.EncodeCommsBinaryChunk("fid-123", 0, 1, 16384, "peerA", "BASE-01", "base01", Encoding.UTF8.GetBytes("hello-mobile"));
+                byte[] awdm = LocalDataStore.EncodeCommsBinaryChunk("fid-123", 0, 1, LocalDataStore.CommsChunkSize, "peerA", "BASE-01", "base01", Encoding.UTF8.GetBytes("hello-mobile"));
                 var dec = LocalDataStore.DecodeCommsBinaryChunk(awdm);
                 if (dec == null) throw new Exception("AWDM decode failed");
-                if (Encoding.UTF8.GetString(dec.Value.Rest.Item1) != "hello-mobile") throw new Exception("AWDM payload mismatch");
+                if (Encoding.UTF8.GetString(dec.Value.data) != "hello-mobile") throw new Exception("AWDM payload mismatch");
 
                 // Entitlement: generate ECDSA key, sign an OC1 token the exact way LicenseClient.VerifyToken expects, verify it.
                 using (var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256))
