@@ -229,8 +229,7 @@ namespace TordaTo.Signaling
 
             // Ping task to keep connection alive
             using var pingCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            Task pingTask;
-            pingTask = Task.Run(async () =>
+            var pingTask = Task.Run(async () =>
             {
                 while (!pingCts.IsCancellationRequested)
                 {
