@@ -256,8 +256,8 @@ namespace TordaTo.Signaling
             }
             // No open keep-alive connection (or a confirmed publish failure): one-shot connections,
             // again waiting for that packet's PUBACK.
-            IEnumerable<(string Host, int Port)> bDetails = preferEmqx ? PrimaryBrokers.Reverse() : PrimaryBrokers;
-            foreach (var (host, port) in bDetails)
+            IEnumerable<(string Host, int Port)> brokers = preferEmqx ? PrimaryBrokers.Reverse() : PrimaryBrokers;
+            foreach (var (host, port) in brokers)
             {
                 if (await PublishOneShotQos1Async(host, port, topic, payloadBytes)) return true;
             }
