@@ -179,9 +179,7 @@ namespace App.Push
 
         private async Task ConnectSessionAsync(Endpoint ep, string room, byte[] key, Action onConnected, CancellationToken token)
         {
-            var pair = await WireCodec.ConnectAsync(ep.host, ep.port, 5000, token);
-            var client = pair.Item1;
-            var ssl = pair.Item2;
+            var (client, ssl) = await WireCodec.ConnectAsync(ep.host, ep.port, 5000, token);
             try { client.NoDelay = true; } catch { }
             // These are stored before the handshake so that Disconnect can close a connection that
             // is still handshaking.
@@ -189,13 +187,13 @@ namespace App.Push
             ep.sslStream = ssl;
 
             var nonce = "NP_" + Guid.NewGuid().ToString("N").Substring(0, 14);
-            var nonceBytes = WireCodec.EncodeHandshake(nonce, 30);
+            var handshakeBytes = WireCodec.EncodeHandshake(nonce, IdleTimeoutSeconds);
             // All writes on an endpoint take writeLock, so the handshake, pings and Send never
             // interleave bytes on the TLS stream.
             await ep.writeLock.WaitAsync(token);
             try
             {
-                await ssl.WriteAsync(nonceBytes, token);
+                await ssl.WriteAsync(handshakeBytes, token);
                 await ssl.FlushAsync(token);
             }
             finally
@@ -323,14 +321,14 @@ namespace App.Push
             // Payload layout: a 2-byte big-endian room length, the room name in UTF-8, two more
             // bytes when bits 1–2 of streamId are nonzero, then the encrypted text. Example: bytes
             // 00 05, a 5-byte room and streamId 2 give offset 2 + 5 + 2 = 9.
-            var room = (payload[0] << 8) | payload[1];
-            if (room + 2 > payload.Length) return;
-            if (Encoding.UTF8.GetString(payload, 2, room) != expectedRoom) return;
-            var crcOffset = 2 + room;
-            if (((streamId >> 1) & 3) > 0) crcOffset += 2;
+            var roomLength = (payload[0] << 8) | payload[1];
+            if (roomLength + 2 > payload.Length) return;
+            if (Encoding.UTF8.GetString(payload, 2, roomLength) != expectedRoom) return;
+            var textOffset = 2 + roomLength;
+            if (((streamId >> 1) & 3) > 0) textOffset += 2;
             // At least one byte of ciphertext must follow the header, or the frame is ignored.
-            if (crcOffset >= payload.Length) return;
-            var text = TextCodec.Decrypt(Encoding.UTF8.GetString(payload, crcOffset, payload.Length - crcOffset), backhaulKey);
+            if (textOffset >= payload.Length) return;
+            var text = TextCodec.Decrypt(Encoding.UTF8.GetString(payload, textOffset, payload.Length - textOffset), backhaulKey);
             if (string.IsNullOrEmpty(text)) return;
             var message = SignalMessage.FromJson(text);
             if (message == null) return;
